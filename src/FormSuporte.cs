@@ -273,6 +273,8 @@ namespace ZalnoRel
             NaTela(delegate
             {
                 if (aviso != null) aviso.Close();
+                aviso = new FormAviso(tecnico, s);
+                aviso.Show();
                 // sessaoVisivel is what both "Encerrar suporte" entries act on, in the window and
                 // in the tray. While it is null, those entries do nothing.
                 sessaoVisivel = s;
@@ -427,6 +429,8 @@ namespace ZalnoRel
             Controls.Add(nome);
             Controls.Add(encerrar);
 
+            // The notice never becomes the active window, so the tip must show without it.
+            dica.ShowAlways = true;
             dica.SetToolTip(nome, nomeSuporte + " está acessando este computador.");
             dica.SetToolTip(encerrar, "Encerrar o acesso remoto");
 
