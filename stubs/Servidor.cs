@@ -69,7 +69,8 @@ namespace ZalnoRel
             c.Enviar(Json.Msg("tipo", "id", "id", id));
             Console.WriteLine("agente " + id + " conectado");
             while (c.Receber() != null) { }
-            lock (agentes) if (agentes[id] == c) agentes.Remove(id);
+            Canal atual;
+            lock (agentes) if (agentes.TryGetValue(id, out atual) && atual == c) agentes.Remove(id);
             Console.WriteLine("agente " + id + " desconectado");
         }
 
