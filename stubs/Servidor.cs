@@ -86,9 +86,11 @@ namespace ZalnoRel
             var desafio = c.Receber();
             c.Enviar(Json.Msg("tipo", "resposta", "hmac", Protocolo.Resposta(Protocolo.Chave(senha), Json.Str(desafio, "nonce"))));
             var r = c.Receber();
+            bool aceito = Json.Str(r, "tipo") == "aceito";
+            // Aceita, a sessão já recebe comandos quando o técnico lê "aceito".
+            if (aceito) sessao = c;
             Console.WriteLine(r == null ? "conexao fechada" : Json.Str(r, "tipo"));
-            if (Json.Str(r, "tipo") != "aceito") return;
-            sessao = c;
+            if (!aceito) return;
             Dictionary<string, object> m;
             while ((m = c.Receber()) != null && Json.Str(m, "tipo") != "fim")
             {

@@ -174,7 +174,7 @@ namespace ZalnoRel
                 painel.Comando("acessar " + painel.Id + " " + senha + " Ana");
                 Tela.Responder("FormPermissao", p => Tela.Clicar(p, "Permitir"));
                 Assert.Equal("aceito", painel.Resultado());
-                Assert.True(f.Autenticado);
+                Assert.True(Tela.Ate(() => f.Autenticado));
                 Assert.True(Tela.Ate(() => Tela.Aberta("FormAviso") != null));
 
                 painel.Comando("encerrar");
