@@ -189,15 +189,14 @@ namespace ZalnoRel
             MessageBox.Show("Acesso permanente removido.", Tarefa, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        // Remove o valor SoftwareSASGeneration da política de Ctrl+Alt+Del (SAS).
+        // Grava SoftwareSASGeneration = 1 (serviços) na política de Ctrl+Alt+Del (SAS).
         static void HabilitarSAS()
         {
             try
             {
-                // A missing Lsa key is skipped, and DeleteValue with false does not throw when the
-                // value is absent.
-                using (var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa", true))
-                    if (k != null) k.DeleteValue("SoftwareSASGeneration", false);
+                // CreateSubKey opens the policy key, creating it when absent.
+                using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"))
+                    if (k != null) k.SetValue("SoftwareSASGeneration", 1, RegistryValueKind.DWord);
             }
             catch { }
         }

@@ -167,6 +167,7 @@ namespace ZalnoRel
                     case 'f': sb.Append('\f'); break;
                     case 'u':
                         // Exactly the next 4 characters are read as hex.
+                        if (i + 4 > s.Length) throw new FormatException("JSON incompleto");
                         sb.Append((char)Convert.ToInt32(s.Substring(i, 4), 16));
                         i += 4;
                         break;

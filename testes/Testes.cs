@@ -11,6 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ZalnoRel
@@ -232,6 +233,8 @@ namespace ZalnoRel
                 Tela.Responder("MessageBoxForm", m => m.DialogResult = DialogResult.OK);
                 Assert.True(t.Join(20000));
                 Assert.True(File.Exists(Path.Combine(pasta, "ZalnoRelDesk.exe")));
+                using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"))
+                    Assert.Equal(1, k.GetValue("SoftwareSASGeneration"));
                 var ler = typeof(Instalador).GetMethod("LerChave", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(string) }, null);
 
                 FormSuporte f = Tela.Abrir(painel, true, (byte[])ler.Invoke(null, new object[] { pasta }));
