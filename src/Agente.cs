@@ -50,7 +50,7 @@ namespace ZalnoRel
 
         public void Iniciar()
         {
-            new Thread(Conectado) { IsBackground = true }.Start();
+            new Thread(ManterControle) { IsBackground = true }.Start();
         }
 
         public void Parar()
@@ -62,7 +62,7 @@ namespace ZalnoRel
         }
 
         // Conexão de controle: refeita alguns segundos depois de cair ou ser recusada, até Parar.
-        private void Conectado()
+        private void ManterControle()
         {
             while (!parado)
             {

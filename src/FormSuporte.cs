@@ -135,7 +135,7 @@ namespace ZalnoRel
             // This is hooked to both Load and Shown. In permanent mode the window is hidden in
             // Load, so Shown may never fire. The iniciado flag makes sure the agent starts only
             // once, whichever event comes first.
-            EventHandler porAgora = delegate
+            EventHandler iniciar = delegate
             {
                 if (iniciado) return;
                 iniciado = true;
@@ -152,8 +152,8 @@ namespace ZalnoRel
                 }
                 agente.Iniciar();
             };
-            Load += porAgora;
-            Shown += porAgora;
+            Load += iniciar;
+            Shown += iniciar;
             FormClosing += Fechando;
             // SystemEvents is static and holds its handlers. This handler is removed on FormClosed
             // so the closed form doesn't stay referenced.
