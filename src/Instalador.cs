@@ -17,12 +17,12 @@ namespace ZalnoRel
         /// The same text appears as the install folder name, the uninstall display name and the
         /// data folder name, and as the literal DPAPI entropy in LerChave and Instalar.
         /// </summary>
-        const string Tarefa = "ZenviNor";
+        const string Produto = "ZenviNor";
         const string ChaveRegistro = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ZenviNor";
         const string Servico = "ZenviNorSAS";
         static string PastaInstalacao
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Tarefa); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Produto); }
         }
         /// <summary>
         /// Reads the key next to the running executable. It returns null when the file is absent or
@@ -71,9 +71,9 @@ namespace ZalnoRel
             try
             {
                 string arq = Path.Combine(pasta, "acesso.dat");
-                byte[] da = File.ReadAllBytes(arq);
+                byte[] dados = File.ReadAllBytes(arq);
                 byte[] ent = Encoding.ASCII.GetBytes("ZenviNor");
-                return ProtectedData.Unprotect(da, ent, DataProtectionScope.LocalMachine);
+                return ProtectedData.Unprotect(dados, ent, DataProtectionScope.LocalMachine);
             }
             catch { return null; }
         }
@@ -149,7 +149,7 @@ namespace ZalnoRel
 
                 using (var key = Registry.LocalMachine.CreateSubKey(ChaveRegistro))
                 {
-                    key.SetValue("DisplayName", Tarefa);
+                    key.SetValue("DisplayName", Produto);
                     key.SetValue("Publisher", Config.Empresa);
                     key.SetValue("DisplayIcon", exe);
                     key.SetValue("UninstallString", "\"" + exe + "\" /desinstalar");
@@ -158,19 +158,19 @@ namespace ZalnoRel
                 }
                 // An empty Id leaves the ID line out of the message.
                 string id = Identidade.Carregar().Id;
-                MessageBox.Show("Acesso permanente instalado!\n\n" + (id != "" ? "ID deste computador: " + Identidade.Formatar(id) + "\n\n" : "") + "O ZenviNor ficará disponível pelo serviço do Windows, inclusive antes do login e depois de Sair. Durante o atendimento, haverá um ícone perto do relógio.", Tarefa, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("Acesso permanente instalado!\n\n" + (id != "" ? "ID deste computador: " + Identidade.Formatar(id) + "\n\n" : "") + "O ZenviNor ficará disponível pelo serviço do Windows, inclusive antes do login e depois de Sair. Durante o atendimento, haverá um ícone perto do relógio.", Produto, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return true;
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Erro ao instalar:\n" + ex.Message, Tarefa, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Erro ao instalar:\n" + ex.Message, Produto, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
         }
 
         public static void Desinstalar()
         {
-            if (MessageBox.Show("Remover o acesso permanente do ZenviNor deste computador?", Tarefa,
+            if (MessageBox.Show("Remover o acesso permanente do ZenviNor deste computador?", Produto,
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // Every removal step ignores failures so a partly removed install can still be cleaned
             // up.
@@ -186,7 +186,7 @@ namespace ZalnoRel
             // The folder holds this running executable. Removal is handed to cmd after a 3-second
             // wait, without waiting for it, so this process can exit first.
             Executar("cmd.exe", "/c timeout /t 3 /nobreak >nul & rd /s /q \"" + pasta + "\"", false);
-            MessageBox.Show("Acesso permanente removido.", Tarefa, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show("Acesso permanente removido.", Produto, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         // Grava SoftwareSASGeneration = 1 (serviços) na política de Ctrl+Alt+Del (SAS).
@@ -257,10 +257,10 @@ namespace ZalnoRel
         static void PararOutros()
         {
             // The current process is skipped, since it can itself be named ZenviNor.
-            int mine = Process.GetCurrentProcess().Id;
+            int atual = Process.GetCurrentProcess().Id;
             foreach (string nome in new[] { "ZenviNor", "ZalnoRelDesk" })
                 foreach (Process p in Process.GetProcessesByName(nome))
-                    try { if (p.Id != mine) { p.Kill(); p.WaitForExit(3000); } } catch { }
+                    try { if (p.Id != atual) { p.Kill(); p.WaitForExit(3000); } } catch { }
         }
         /// <summary>
         /// Compares SHA-256 hashes of the contents. A missing file counts as different.
