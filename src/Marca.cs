@@ -54,7 +54,7 @@ namespace ZalnoRel
                 // Height is fixed at 66 and width follows the logo's aspect ratio, capped at 180
                 // and at 40% of the strip. E.g. a 300x100 logo gives 198, and in a 400-wide strip
                 // min(180, 160) makes it 160.
-                int larg = Math.Min(Math.Min(180, largura * 40 / 100), (int)(Logo.Width * ((float)alt / (float)Logo.Height)));
+                int larg = Math.Min(Math.Min(180, largura * 40 / 100), (int)(Logo.Width * ((float)alt / Logo.Height)));
                 pb.Size = new Size(larg, alt);
                 faixa.Controls.Add(pb);
                 // Text starts 14 px right of the logo, or at 16 when there is no logo.
